@@ -23,8 +23,12 @@ internal sealed class CSharpTokenDecompiler : IDecompiler {
     public void Decompile(MethodDef method, IDecompilerOutput output, DecompilationContext ctx) =>
         Decompile(method.Module, method.MDToken.Raw, output);
 
-    private static void Decompile(ModuleDef module, uint token, IDecompilerOutput output) {
-        var decompiler = new CSharpDecompiler(module.Location, new DecompilerSettings());
+    /// <summary>One per module, like the worker's module cache, so a file is read once.</summary>
+    private readonly Dictionary<ModuleDef, CSharpDecompiler> decompilers = new();
+
+    private void Decompile(ModuleDef module, uint token, IDecompilerOutput output) {
+        if (!decompilers.TryGetValue(module, out var decompiler))
+            decompilers[module] = decompiler = new CSharpDecompiler(module.Location, new DecompilerSettings());
         output.Write(decompiler.DecompileAsString(MetadataTokens.EntityHandle((int)token)));
     }
 }

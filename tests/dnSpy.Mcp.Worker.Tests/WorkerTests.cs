@@ -11,7 +11,7 @@ namespace dnSpy.Mcp.Worker.Tests;
 /// <summary>Runs the built worker as its users do: requests on stdin, one reply a line on stdout.</summary>
 public class WorkerTests {
     private static readonly string Asm = typeof(Sample).Assembly.Location;
-    private const string Type = "Fixture.Sample";
+    private const string SampleType = "Fixture.Sample";
 
     private static JsonElement[] Run(params string[] lines) {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
@@ -42,11 +42,11 @@ public class WorkerTests {
     private static string Token(string method, params Type[] parameters) =>
         "0x" + typeof(Sample).GetMethod(method, parameters)!.MetadataToken.ToString("x8");
 
-    private static string Method(string cmd, string method) => Request(cmd, new { assembly = Asm, typeFullName = Type, method });
+    private static string Method(string cmd, string method) => Request(cmd, new { assembly = Asm, typeFullName = SampleType, method });
 
     [Fact]
     public void DecompileTypeGivesTheTypeSource() {
-        var source = Text(Run(Request("decompile_type", new { assembly = Asm, typeFullName = Type }))[0], "source");
+        var source = Text(Run(Request("decompile_type", new { assembly = Asm, typeFullName = SampleType }))[0], "source");
         Assert.Contains("abstract class Sample", source);
         Assert.Contains("return a + b * 3;", source);
         Assert.Contains("public abstract void NoBody();", source);
@@ -85,7 +85,7 @@ public class WorkerTests {
 
     [Fact]
     public void ListMembersGivesMethodsThenFieldsThenProperties() {
-        var reply = Run(Request("list_members", new { assembly = Asm, typeFullName = Type }))[0];
+        var reply = Run(Request("list_members", new { assembly = Asm, typeFullName = SampleType }))[0];
         var kinds = Data(reply).GetProperty("members").EnumerateArray().Select(m => m.GetProperty("kind").GetString()!).ToArray();
         Assert.Equal(kinds.OrderBy(k => Array.IndexOf(new[] { "method", "field", "property" }, k)), kinds);
         Assert.Equal(new[] { "method", "field", "property" }, kinds.Distinct());
@@ -107,10 +107,10 @@ public class WorkerTests {
             "not json",
             Request("nope", new { }, 2),
             Request("list_members", new { assembly = Asm }, 3),
-            Request("list_members", new { assembly = "missing.dll", typeFullName = Type }, 4),
+            Request("list_members", new { assembly = "missing.dll", typeFullName = SampleType }, 4),
             Request("list_members", new { assembly = Asm, typeFullName = "Fixture.Missing" }, 5),
-            Request("get_il", new { assembly = Asm, typeFullName = Type, method = "Missing" }, 6),
-            Request("list_members", new { assembly = Asm, typeFullName = Type }, 7));
+            Request("get_il", new { assembly = Asm, typeFullName = SampleType, method = "Missing" }, 6),
+            Request("list_members", new { assembly = Asm, typeFullName = SampleType }, 7));
         Assert.Equal(new long[] { 0, 2, 3, 4, 5, 6, 7 }, replies.Select(r => r.GetProperty("id").GetInt64()));
         Assert.Equal(new[] { false, false, false, false, false, false, true }, replies.Select(r => r.GetProperty("ok").GetBoolean()));
         Assert.Contains("unknown cmd: nope", replies[1].GetProperty("error").GetString());
