@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
 using dnlib.DotNet;
 using dnlib.DotNet.Emit;
 
@@ -12,16 +14,16 @@ internal sealed class Navigator {
     /// A null regex means the query failed to compile; then matching is a case-insensitive
     /// substring test.
     /// </summary>
-    private static bool Matches(string name, System.Text.RegularExpressions.Regex? re, string q) {
+    private static bool Matches(string name, Regex? re, string q) {
         if (re == null) return name.IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0;
         return re.IsMatch(name);
     }
 
     /// <summary>Search types/methods/fields by name (regex when valid, else case-insensitive contains).</summary>
     public object Search(ModuleDefMD module, string query, string? kind) {
-        System.Text.RegularExpressions.Regex? re = null;
+        Regex? re = null;
         // Patterns are unanchored, so "Foo" matches anywhere in a name, same as the fallback.
-        try { re = new System.Text.RegularExpressions.Regex(query, System.Text.RegularExpressions.RegexOptions.IgnoreCase); }
+        try { re = new Regex(query, RegexOptions.IgnoreCase); }
         catch { /* not a valid regex: fall back to substring matching */ }
 
         var matches = new List<object>();
@@ -59,7 +61,7 @@ internal sealed class Navigator {
         // Abstract, extern and interface methods have no body, so a marker line is returned
         // instead of an empty string.
         if (!method.HasBody) return "; no body";
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         foreach (Instruction inst in method.Body.Instructions)
             sb.AppendLine(inst.ToString());
         return sb.ToString();
