@@ -51,9 +51,9 @@ internal sealed class Navigator {
     public object ListMembers(TypeDef type) =>
         new {
             members =
-                type.Methods.Select(m => (object)new { kind = "method", name = m.Name.String, signature = m.FullName, token = "0x" + m.MDToken.Raw.ToString("x8") })
-                    .Concat(type.Fields.Select(f => (object)new { kind = "field", name = f.Name.String, signature = f.FullName, token = "0x" + f.MDToken.Raw.ToString("x8") }))
-                    .Concat(type.Properties.Select(p => (object)new { kind = "property", name = p.Name.String, signature = p.FullName, token = "0x" + p.MDToken.Raw.ToString("x8") }))
+                type.Methods.Select(m => new { kind = "method", name = m.Name.String, signature = m.FullName, token = "0x" + m.MDToken.Raw.ToString("x8") })
+                    .Concat(type.Fields.Select(f => new { kind = "field", name = f.Name.String, signature = f.FullName, token = "0x" + f.MDToken.Raw.ToString("x8") }))
+                    .Concat(type.Properties.Select(p => new { kind = "property", name = p.Name.String, signature = p.FullName, token = "0x" + p.MDToken.Raw.ToString("x8") }))
                     .ToList()
         };
 
